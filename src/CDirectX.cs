@@ -133,15 +133,14 @@ namespace NDirectX
             }
             NoBasePath = NoBasePath.Replace(".", "-");
             NoBasePath = string.Concat(NoBasePath, "-temp.wav");
-            // TEMP is tried first and then TMP. If neither is set, the input path itself is
-            // returned, so a caller writing there would overwrite the input file.
+            // TEMP is tried first and then TMP. If neither is set, the system temp folder is used.
             tmpDir = Environment.GetEnvironmentVariable("TEMP");
             if (tmpDir == null)
             {
                 tmpDir = Environment.GetEnvironmentVariable("TMP");
                 if (tmpDir == null)
                 {
-                    tempwav = infile;
+                    tempwav = Path.Combine(Path.GetTempPath(), NoBasePath);
                 }
                 else
                 {
