@@ -228,6 +228,7 @@ namespace NDirectX
                             }
                         }
                         anno.iVideo = null;
+                        tempBox.Dispose();
                         uint hProp = this.iPlayerApi.GetPropertyContainer();
                         iPlayerApi.SetProperty(TProperty.EPeriod, (long)anno.iId, hProp);
                         iPlayerApi.EventCall(TEventCall.EEventClosed, hProp);
@@ -306,8 +307,8 @@ namespace NDirectX
                         start = anno.iQtMedia.QtOpenFile(anno.iFilename, formHandle);
                     }
                     // A nonzero code from either initialisation or opening counts as failure. The
-                    // player is disposed and nulled before the closed event and error are sent, so
-                    // the annotation is never added with a dead player.
+                    // player is disposed and nulled, and the form disposed, before the closed event
+                    // and error are sent, so the annotation is never added with a dead player.
                     if (rcqt != 0 || start != 0)
                     {
                         IDisposable dsp = (IDisposable)(anno.iQtMedia);
@@ -316,6 +317,7 @@ namespace NDirectX
                             dsp.Dispose();
                         }
                         anno.iQtMedia = null;
+                        tempBox.Dispose();
                         uint hProp = this.iPlayerApi.GetPropertyContainer();
                         iPlayerApi.SetProperty(TProperty.EPeriod, (long)anno.iId, hProp);
                         iPlayerApi.EventCall(TEventCall.EEventClosed, hProp);
@@ -357,9 +359,12 @@ namespace NDirectX
                         anno.iOwner = null;
                     }
                 }
-                // The annotation is added without taking the SingleLock that CloseStream and
+                // The annotation is added under the SingleLock that CloseStream and
                 // GetAnnotations hold on this list.
-                annotations.Add(anno);
+                using (SingleLock singleLock = new SingleLock(annotations))
+                {
+                    annotations.Add(anno);
+                }
                 this.iPlayerApi.SetProperty(NCommon.TProperty.EPeriod, anno.iPeriod, props);
                 this.iPlayerApi.SetProperty(TProperty.EAvqTrackType, anno.iAVQTrackType, props);
                 this.iPlayerApi.EventCall(NCommon.TEventCall.EEventOpened, props);
@@ -733,10 +738,15 @@ namespace NDirectX
         }
 
         /// <summary>
-        /// Always creates a new DVD form. A form that is already open is replaced, not closed.
+        /// Always creates a new DVD form. A form that is already open is closed first.
         /// </summary>
         public void StartDvdPlayer()
         {
+            bool exist = true;
+            if (iDvdForm != null && iDvdForm.IsDisposed != exist)
+            {
+                iDvdForm.close();
+            }
             iDvdForm = new DVDPlayerNET.CDvd();
             iDvdForm.Show();
             this.iPlayerApi.DirectXReady(NCommon.TError.ENoError, NCommon.TEventCall.EEventDVDOpen);

@@ -18,11 +18,12 @@ namespace NDirectX.Tests
     {
         private CPlayerApi iApi = new CPlayerApi();
         private CDirectX iDirectX;
+        private Form iGuiForm = new Form();
 
         public AnnotationTests()
         {
             this.iDirectX = new CDirectX(this.iApi);
-            this.iDirectX.SetGuiForm(new Form());
+            this.iDirectX.SetGuiForm(this.iGuiForm);
         }
 
         private CAnnotationPlay Open(TAVQTrackType aType, string aFile, uint aId, TError aExpected)
@@ -42,6 +43,7 @@ namespace NDirectX.Tests
             Assert.Equal((long)aError, this.iApi.iProperties[TProperty.EErrorCbStatus]);
             Assert.Equal(TEventCallback.EPlayerErrorCallback, this.iApi.iCallbacks.Single());
             Assert.Empty(this.iDirectX.GetAnnotations());
+            Assert.Empty(this.iGuiForm.OwnedForms);
         }
 
         private static int FreePort()
@@ -205,6 +207,24 @@ namespace NDirectX.Tests
         }
 
         [Fact]
+        public void AnnotationOpenedDuringCloseStreamWaitsForIt()
+        {
+            this.Open(TAVQTrackType.ENotebookAnnotation, "page1", 11, TError.ENoError);
+            Thread opener = new Thread(() => this.Open(TAVQTrackType.ENotebookAnnotation, "page2", 12, TError.ENoError));
+            this.iApi.iOnEventCall = () =>
+            {
+                this.iApi.iOnEventCall = null;
+                opener.Start();
+                opener.Join(500);
+            };
+
+            this.iDirectX.CloseStream();
+            opener.Join();
+
+            Assert.Equal(2, this.iDirectX.GetAnnotations().Count);
+        }
+
+        [Fact]
         public void TempWavIsInTheTempFolderEvenWithNoTempVariable()
         {
             string temp = Environment.GetEnvironmentVariable("TEMP");
@@ -242,7 +262,12 @@ namespace NDirectX.Tests
             this.iDirectX.CloseDvd();
             Assert.True(dvd.IsDisposed);
             this.iDirectX.PlayDvd();
-            Assert.Equal("playing", Application.OpenForms.OfType<DVDPlayerNET.CDvd>().Last().iState);
+            DVDPlayerNET.CDvd playing = Application.OpenForms.OfType<DVDPlayerNET.CDvd>().Last();
+            Assert.Equal("playing", playing.iState);
+
+            this.iDirectX.StartDvdPlayer();
+            Assert.True(playing.IsDisposed);
+            Assert.Equal(Tuple.Create(TError.ENoError, TEventCall.EEventDVDOpen), this.iApi.iReady.Last());
         }
 
         [Fact]

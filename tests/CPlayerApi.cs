@@ -16,6 +16,7 @@ namespace NDirectX.Tests
         public List<TEventCallback> iCallbacks = new List<TEventCallback>();
         public List<Tuple<TError, TEventCall>> iReady = new List<Tuple<TError, TEventCall>>();
         private List<Dictionary<TProperty, object>> iContainers = new List<Dictionary<TProperty, object>>();
+        public Action iOnEventCall;
 
         public uint GetPropertyContainer()
         {
@@ -41,6 +42,10 @@ namespace NDirectX.Tests
         public void EventCall(TEventCall aEvent, uint aContainer)
         {
             this.iEvents.Add(Tuple.Create(aEvent, this.iContainers[(int)aContainer - 1]));
+            if (this.iOnEventCall != null)
+            {
+                this.iOnEventCall();
+            }
         }
 
         public void AsyncEventCallback(TEventCallback aCallback)
