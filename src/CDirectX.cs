@@ -384,7 +384,6 @@ namespace NDirectX
         /// </summary>
         public void BothAsWav()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             string delTempDir = null, tempDene = null;
             String[] filesa;
@@ -406,7 +405,7 @@ namespace NDirectX
                 // GetTempPath ends with a backslash. It is trimmed so the paths below can add
                 // exactly one.
                 tempDene = Path.GetTempPath();
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -430,7 +429,6 @@ namespace NDirectX
         /// </summary>
         public void BothAsMp3()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             String delTempDir = null, tempDene = null;
 
@@ -445,7 +443,7 @@ namespace NDirectX
             if (TError.ENoError == err)
             {
                 tempDene = Path.GetTempPath();
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -466,7 +464,6 @@ namespace NDirectX
         /// </summary>
         public void BothAsWma()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             String delTempDir = null, tempDene = null;
 
@@ -482,7 +479,7 @@ namespace NDirectX
             if (TError.ENoError == err)
             {
                 tempDene = Path.GetTempPath();
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -504,7 +501,6 @@ namespace NDirectX
         /// </summary>
         public void SaveAsWav()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             TError err2 = TError.ENoError;
             String delTempDir = null, tempDene = null;
@@ -526,7 +522,7 @@ namespace NDirectX
 
 
                 tempDene = Path.GetTempPath();
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -551,7 +547,6 @@ namespace NDirectX
         /// </summary>
         public void SaveAsMp3()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             String tempDene = null;
             String delTempDir = null;
@@ -569,7 +564,7 @@ namespace NDirectX
             {
                 tempDene = Path.GetTempPath();
 
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -586,7 +581,6 @@ namespace NDirectX
         }
         public void SaveAsWma()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             String tempDene = null;
             String delTempDir = null;
@@ -605,7 +599,7 @@ namespace NDirectX
             {
                 tempDene = Path.GetTempPath();
 
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -627,7 +621,6 @@ namespace NDirectX
         /// </summary>
         public void SaveStudentAsWav()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             TError err2 = TError.ENoError;
             String delTempDir = null, tempDene = null;
@@ -653,7 +646,7 @@ namespace NDirectX
             {
                 tempDene = Path.GetTempPath();
 
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -671,7 +664,6 @@ namespace NDirectX
 
         public void SaveStudentAsMp3()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             String delTempDir = null, tempDene = null;
 
@@ -688,7 +680,7 @@ namespace NDirectX
             {
                 tempDene = Path.GetTempPath();
 
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -705,7 +697,6 @@ namespace NDirectX
         }
         public void SaveStudentAsWma()
         {
-            bool exist = true;
             TError err = TError.ENoError;
             String tempDene = null;
             String delTempDir = null;
@@ -722,7 +713,7 @@ namespace NDirectX
             {
                 tempDene = Path.GetTempPath();
 
-                if (tempDene.EndsWith("\\") == exist)
+                if (tempDene.EndsWith("\\"))
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
@@ -742,8 +733,7 @@ namespace NDirectX
         /// </summary>
         public void StartDvdPlayer()
         {
-            bool exist = true;
-            if (iDvdForm != null && iDvdForm.IsDisposed != exist)
+            if (iDvdForm != null && !iDvdForm.IsDisposed)
             {
                 iDvdForm.close();
             }
@@ -759,11 +749,10 @@ namespace NDirectX
         /// </summary>
         public void PlayDvd()
         {
-            bool exist = true;
             NCommon.TError err = NCommon.TError.ENoError;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     err = iDvdForm.Play();
                 }
@@ -799,10 +788,9 @@ namespace NDirectX
         /// </summary>
         public void StopDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.stop();
                 }
@@ -818,10 +806,9 @@ namespace NDirectX
         }
         public void PauseDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.pause();
                 }
@@ -840,10 +827,9 @@ namespace NDirectX
         /// </summary>
         public void FwDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.fw();
                 }
@@ -857,10 +843,9 @@ namespace NDirectX
         }
         public void NextChDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.nextChapter();
                 }
@@ -874,10 +859,9 @@ namespace NDirectX
         }
         public void PrevChDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.prevChapter();
                 }
@@ -892,10 +876,9 @@ namespace NDirectX
         }
         public void RootMenuDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.rootmenu();
                 }
@@ -909,10 +892,9 @@ namespace NDirectX
         }
         public void TitleMenuDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.titlemenu();
                 }
@@ -927,10 +909,9 @@ namespace NDirectX
         }
         public void CloseDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.close();
                 }
@@ -947,10 +928,9 @@ namespace NDirectX
         }
         public void FullScreenDvd()
         {
-            bool exist = true;
             if (iDvdForm != null)
             {
-                if (iDvdForm.IsDisposed != exist)
+                if (!iDvdForm.IsDisposed)
                 {
                     iDvdForm.fullscreen();
                 }
