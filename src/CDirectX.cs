@@ -181,16 +181,12 @@ namespace NDirectX
         {
             NCommon.TError result = NCommon.TError.ENoError;
 
-            NDxsPlay.Video tempvideo;
             int videoWidth = 0, videoHeight = 0;
-
-            VideoBox vbox = null;
 
             string vlcSDP = null;
             string vlcSDPmrl = null;
 
             VideoBox tempBox = null;
-            System.Runtime.InteropServices.COMException avqfail = null;
 
             try
             {
@@ -216,9 +212,8 @@ namespace NDirectX
 
                         anno.iOwner = tempBox;
                     }
-                    catch (COMException avis)
+                    catch (COMException)
                     {
-                        avqfail = avis;
                         if (anno.iVideo != null)
                         {
                             IDisposable dsp = (IDisposable)(anno.iVideo);
@@ -385,9 +380,7 @@ namespace NDirectX
         public void BothAsWav()
         {
             TError err = TError.ENoError;
-            string delTempDir = null, tempDene = null;
-            String[] filesa;
-            string[] temparray;
+            string tempDene = null;
 
 
             err = MixTogether();
@@ -412,7 +405,6 @@ namespace NDirectX
                 // Temp names carry the process id, so two running copies do not delete each
                 // other's files. Here the program file is "PridelioTmpprog<pid>.wav" and the folder
                 // is "PridelioTmp<pid>".
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String studpath = tempDene + "\\" + "PridelioTmpstud" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String progpath = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 CleanupProgStud(progpath, studpath);
@@ -430,7 +422,7 @@ namespace NDirectX
         public void BothAsMp3()
         {
             TError err = TError.ENoError;
-            String delTempDir = null, tempDene = null;
+            String tempDene = null;
 
             err = MixTogetherMp3();
             if (TError.ENoError != err)
@@ -447,7 +439,6 @@ namespace NDirectX
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String studpath = tempDene + "\\" + "PridelioTmpstud" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String progpath = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 CleanupProgStud(progpath, studpath);
@@ -465,7 +456,7 @@ namespace NDirectX
         public void BothAsWma()
         {
             TError err = TError.ENoError;
-            String delTempDir = null, tempDene = null;
+            String tempDene = null;
 
 
             err = MixTogetherWma(iProfile);
@@ -483,7 +474,6 @@ namespace NDirectX
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String studpath = tempDene + "\\" + "PridelioTmpstud" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String progpath = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 CleanupProgStud(progpath, studpath);
@@ -502,11 +492,8 @@ namespace NDirectX
         public void SaveAsWav()
         {
             TError err = TError.ENoError;
-            TError err2 = TError.ENoError;
-            String delTempDir = null, tempDene = null;
-            String[] filesa;
-            string[] temparray;
-            string tempOut = null, tempOutSave = null;
+            String tempDene = null;
+            string tempOut = null;
 
             tempOut = this.iPlayerApi.GetProperty<string>(TProperty.EOutputPath);
 
@@ -526,7 +513,6 @@ namespace NDirectX
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
 
                 // Cleanup temp files in the %temp directory
 
@@ -549,7 +535,6 @@ namespace NDirectX
         {
             TError err = TError.ENoError;
             String tempDene = null;
-            String delTempDir = null;
 
 
             err = ConvertProgramTrackToMp3();
@@ -568,7 +553,6 @@ namespace NDirectX
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
 
                 String studpath = tempDene + "\\" + "PridelioTmpstud" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String progpath = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
@@ -583,7 +567,6 @@ namespace NDirectX
         {
             TError err = TError.ENoError;
             String tempDene = null;
-            String delTempDir = null;
 
             // The WMA encoding uses the profile set by SetProfile. It is 0 if SetProfile was never
             // called.
@@ -603,7 +586,6 @@ namespace NDirectX
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String studpath = tempDene + "\\" + "PridelioTmpstud" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String progpath = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 CleanupProgStud(progpath, studpath);
@@ -622,11 +604,8 @@ namespace NDirectX
         public void SaveStudentAsWav()
         {
             TError err = TError.ENoError;
-            TError err2 = TError.ENoError;
-            String delTempDir = null, tempDene = null;
-            String[] filesa;
-            string[] temparray;
-            string tempOut = null, tempOutSave = null;
+            String tempDene = null;
+            string tempOut = null;
 
 
             tempOut = this.iPlayerApi.GetProperty<string>(TProperty.EOutputPath);
@@ -650,7 +629,6 @@ namespace NDirectX
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String studpath = tempDene + "\\" + "PridelioTmpstud" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String progpath = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 CleanupProgStud(progpath, studpath);
@@ -665,7 +643,7 @@ namespace NDirectX
         public void SaveStudentAsMp3()
         {
             TError err = TError.ENoError;
-            String delTempDir = null, tempDene = null;
+            String tempDene = null;
 
 
             err = ConvertStudentTrackToMp3();
@@ -684,7 +662,6 @@ namespace NDirectX
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String studpath = tempDene + "\\" + "PridelioTmpstud" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String progpath = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 CleanupProgStud(progpath, studpath);
@@ -699,7 +676,6 @@ namespace NDirectX
         {
             TError err = TError.ENoError;
             String tempDene = null;
-            String delTempDir = null;
 
             err = ConvertStudentTrackToWma(iProfile);
             if (TError.ENoError != err)
@@ -717,7 +693,6 @@ namespace NDirectX
                 {
                     tempDene = tempDene.Remove(tempDene.Length - 1, 1);
                 }  // Delete trailing backslash on temppath
-                delTempDir = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String studpath = tempDene + "\\" + "PridelioTmpstud" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 String progpath = tempDene + "\\" + "PridelioTmpprog" + Convert.ToString(Process.GetCurrentProcess().Id) + ".wav";
                 CleanupProgStud(progpath, studpath);
