@@ -104,7 +104,7 @@ namespace NDirectX
             fixVideoPeriodRead = false;
         }
 
-        private void dq()
+        private void ReleaseReferences()
         {
             iPlayerApi = null;
             annotations = null;
@@ -973,7 +973,7 @@ namespace NDirectX
         {
             if (disposing)
             {
-                this.dq();
+                this.ReleaseReferences();
             }
         }
 
