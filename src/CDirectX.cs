@@ -52,14 +52,12 @@ namespace NDirectX
         /// </summary>
         public void CloseStream()
         {
-            CAnnotationPlay anno = null;
             // The lock on the list keeps the loop from seeing a change made through the same lock
             // while it iterates.
             using (SingleLock singleLock = new SingleLock(annotations))
             {
-                foreach (CAnnotationPlay anno2 in annotations)
+                foreach (CAnnotationPlay anno in annotations)
                 {
-                    anno = anno2;
                     if (anno.iAVQTrackType == TAVQTrackType.ENotebookAnnotation)
                     {
                         uint hProp = this.iPlayerApi.GetPropertyContainer();
@@ -934,14 +932,12 @@ namespace NDirectX
         /// </summary>
         private void CleanUpTempFolder(string path)
         {
-            IOException ex = null;
             try
             {
                 Directory.Delete(path, true);
             }
-            catch (System.IO.IOException asanako)
+            catch (System.IO.IOException ex)
             {
-                ex = asanako;
                 System.Diagnostics.Debug.WriteLine(ex.Message);
                 System.Diagnostics.Debug.WriteLine("Error: NDirectX::CDirectX::CleanUpTempFolder");
             }
