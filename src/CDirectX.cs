@@ -264,7 +264,7 @@ namespace NDirectX
                     {
                         tempBox.Owner = iGuiForm;
                     }
-                    anno.iForm = (Form)tempBox;
+                    anno.iForm = tempBox;
                     // The stream address is taken from an SDP description fetched from the
                     // annotation's filename. VLC is then given that address rather than the
                     // filename itself.
@@ -285,7 +285,7 @@ namespace NDirectX
                     }
                     int rcqt = 0;
                     int start = 0;
-                    anno.iForm = (Form)tempBox;
+                    anno.iForm = tempBox;
                     anno.iOwner = tempBox;
                     // The QuickTime player is keyed by the annotation id, and a file is opened
                     // only if initialisation returned 0.
@@ -368,7 +368,7 @@ namespace NDirectX
                 this.iPlayerApi.AsyncEventCallback(NCommon.TEventCallback.EPlayerErrorCallback);
             }
 
-            return (NCommon.TError)result;
+            return result;
         }
 
         /// <summary>
@@ -965,7 +965,7 @@ namespace NDirectX
         /// Only managed references are released: the player API and the annotation list are set to
         /// null. No players or windows are disposed here.
         /// </summary>
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (disposing)
             {
